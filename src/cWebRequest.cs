@@ -2222,7 +2222,7 @@ namespace EposWebComms
                         objRet.m_eErrorCode = cWebRequestResult.eNumErrorCodes.eNoError;
                         objRet.m_szError = String.Empty;
 
-                        respStream = resp.Content.ReadAsStream();
+                        respStream = resp.Content.ReadAsStreamAsync().Result;
 
                         try
                         {
@@ -2337,7 +2337,7 @@ namespace EposWebComms
                             bUTF8 = true;
                     }
 
-                    Stream respStream = resp.Content.ReadAsStream();
+                    Stream respStream = resp.Content.ReadAsStreamAsync().Result;
                     if (respStream != null)
                     {
                         long? lAmount = resp.Content.Headers.ContentLength;

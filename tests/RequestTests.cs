@@ -1,0 +1,122 @@
+using System;
+using System.Net;
+using Xunit;
+using static EposWebComms.Tests.LocalServer;
+using Result = EposWebComms.cWebRequest.cWebRequestResult;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace EposWebComms.Tests
+{
+    public class RequestTests
+    {
+        [Fact]
+        public void GetSendsCallerAndIdentityHeadersAndDecodesUtf8()
+        {
+            using (var server = new LocalServer(ctx => Reply(ctx, 200, "text/plain; charset=utf-8", "caf\u00e9")))
+            {
+                var objReq = new cWebRequest("", "5.2") { CompanyCode = "ABC", Location = "Shop1", Terminal = 3 };
+                var objHeaders = new cWebRequest.cHeaderInfo();
+                objHeaders.AddHeader("X-Test", "one");
+
+                Result objRet = objReq.DoGETRequest(server.Url + "get", objHeaders, "", "text/plain");
+
+                Assert.Equal(Result.eNumErrorCodes.eNoError, objRet.m_eErrorCode);
+                Assert.Equal(HttpStatusCode.OK, objRet.m_iStatusCode);
+                Assert.Equal("caf\u00e9", objRet.m_szData);
+                Assert.InRange(objRet.m_dSeconds, 0, 10);
+                SeenRequest objSeen = server.Requests[0];
+                Assert.Equal("GET", objSeen.Method);
+                Assert.Equal("one", objSeen.Headers["X-Test"]);
+                Assert.Equal("text/plain", objSeen.Headers["Accept"]);
+                Assert.Equal("no-cache", objSeen.Headers["Pragma"]);
+                Assert.Equal("PosLink 5.2", objSeen.Headers["User-Agent"]);
+                Assert.Equal("ABC:Shop1:3", objSeen.Headers["X-Pos-Details"]);
+            }
+        }
+
+        [Fact]
+        public void GetGivesErrorBodyAsAsciiAndFailsOnUnreachableServer()
+        {
+            string szUrl;
+            using (var server = new LocalServer(ctx => Reply(ctx, 404, "text/html", "caf\u00e9 gone")))
+            {
+                szUrl = server.Url;
+                Result objRet = new cWebRequest("", "").DoGETRequest(szUrl + "missing", null, "", "");
+
+                Assert.Equal(Result.eNumErrorCodes.eError, objRet.m_eErrorCode);
+                Assert.Equal(HttpStatusCode.NotFound, objRet.m_iStatusCode);
+                Assert.Equal("caf?? gone", objRet.m_szError);
+            }
+
+            Result objDown = new cWebRequest("", "").DoGETRequest(szUrl, null, "", "");
+            Assert.Equal(Result.eNumErrorCodes.eError, objDown.m_eErrorCode);
+            Assert.NotEqual("", objDown.m_szError);
+        }
+
+        [Theory]
+        [InlineData("POST")]
+        [InlineData("PUT")]
+        [InlineData("PATCH")]
+        public void BodyRequestSendsBodyAndContentTypeAndRecordsInputs(string szMethod)
+        {
+            using (var server = new LocalServer(ctx => Reply(ctx, 201, "application/json", "{\"ok\":1}")))
+            {
+                var objReq = new cWebRequest("", "");
+                var objHeaders = new cWebRequest.cHeaderInfo();
+                objHeaders.AddHeader("X-Test", "two");
+                string szUrl = server.Url + "items";
+                string szBody = "{\"name\":\"caf\u00e9\"}";
+                string szType = "application/json; charset=utf-8";
+
+                Result objRet = szMethod == "POST" ? objReq.DoPostRequest(szUrl, objHeaders, szBody, szType, "application/json")
+                    : szMethod == "PUT" ? objReq.DoPUTRequest(szUrl, objHeaders, szBody, szType, "application/json")
+                    : objReq.DoPATCHRequest(szUrl, objHeaders, szBody, szType, "application/json");
+
+                Assert.Equal(Result.eNumErrorCodes.eNoError, objRet.m_eErrorCode);
+                Assert.Equal(HttpStatusCode.Created, objRet.m_iStatusCode);
+                Assert.Equal("{\"ok\":1}", objRet.m_szData);
+                SeenRequest objSeen = server.Requests[0];
+                Assert.Equal(szMethod, objSeen.Method);
+                Assert.Equal(szBody, objSeen.Body);
+                Assert.Equal("application/json; charset=utf-8", objSeen.Headers["Content-Type"]);
+                Assert.Equal("two", objSeen.Headers["X-Test"]);
+                Assert.Equal(szMethod, objRet.m_szMethodUsed);
+                Assert.Equal(szUrl, objRet.m_szURLUsed);
+                Assert.Equal(szBody, objRet.m_szDataToPostUsed);
+                Assert.Equal(szType, objRet.m_szContentTypeUsed);
+                Assert.Equal("application/json", objRet.m_szAccecptUsed);
+                Assert.Same(objHeaders, objRet.m_objHeaders);
+            }
+        }
+
+        [Fact]
+        public void DeleteReturnsRedirectWithoutFollowingIt()
+        {
+            using (var server = new LocalServer(ctx =>
+            {
+                if (ctx.Request.HttpMethod == "DELETE")
+                {
+                    ctx.Response.RedirectLocation = "/elsewhere";
+                    Reply(ctx, 302, "text/plain", "moved");
+                }
+                else
+                {
+                    Reply(ctx, 200, "text/plain", "followed");
+                }
+            }))
+            {
+                var objReq = new cWebRequest("", "") { DisableRedirect = true };
+
+                Result objRet = objReq.DoDELETERequest(server.Url + "items/7", null, "", "");
+
+                Assert.Equal(HttpStatusCode.Found, objRet.m_iStatusCode);
+                Assert.Equal(Result.eNumErrorCodes.eError, objRet.m_eErrorCode);
+                Assert.Equal("moved", objRet.m_szError);
+                Assert.Single(server.Requests);
+                Assert.Equal("DELETE", server.Requests[0].Method);
+                Assert.Equal("/items/7", server.Requests[0].Path);
+            }
+        }
+    }
+}
