@@ -10,6 +10,7 @@ using System.Net.Http;
 using System.Threading;
 using System.Text;
 using System.Drawing;
+using System.Linq;
 
 namespace EposWebComms
 {
@@ -800,7 +801,7 @@ namespace EposWebComms
                                         }
                                     }
 
-                                    if (szTime.Length > 0 && szFiles.Length > 0)
+                                    if (szTime.Length > 0 && szFile.Length > 0)
                                     {
                                         long lSize = StringToLong(szSize);
                                         if (lSize > 0)
@@ -1667,6 +1668,8 @@ namespace EposWebComms
                 HandleResponseStream(ref objResp, ref objRet);
             }
 
+            SetErrorVars(ref objRet);
+
             CloseWebRequest();
 
             return objRet;
@@ -1828,6 +1831,8 @@ namespace EposWebComms
                 HandleResponseStream(ref objResp, ref objRet);
             }
 
+            SetErrorVars(ref objRet);
+
             CloseWebRequest();
 
             return objRet;
@@ -1896,6 +1901,8 @@ namespace EposWebComms
 
                 HandleResponseStream(ref objResp, ref objRet);
             }
+
+            SetErrorVars(ref objRet);
 
             CloseWebRequest();
 
@@ -2222,6 +2229,15 @@ namespace EposWebComms
                         objRet.m_eErrorCode = cWebRequestResult.eNumErrorCodes.eNoError;
                         objRet.m_szError = String.Empty;
 
+                        // An HTTP error status is an error, as in HandleResponseStream, so the
+                        // saved page is deleted below.
+                        objRet.m_iStatusCode = resp.StatusCode;
+                        if (!resp.IsSuccessStatusCode)
+                        {
+                            objRet.m_eErrorCode = cWebRequestResult.eNumErrorCodes.eError;
+                            objRet.m_szError = resp.ReasonPhrase;
+                        }
+
                         respStream = resp.Content.ReadAsStreamAsync().Result;
 
                         try
@@ -2255,6 +2271,8 @@ namespace EposWebComms
             {
                 DeleteFile(szLocalPath + szToLocalFile);
             }
+
+            SetErrorVars(ref objRet);
 
             CloseWebRequest();
 
@@ -2308,6 +2326,8 @@ namespace EposWebComms
                 bool bUTF8 = false;
 
                 objRet.m_iStatusCode = resp.StatusCode;
+
+                HandleResponseHeaders(resp, ref objRet);
 
                 UpdateProgressBar(ProgressBar, 0);
 
@@ -2486,7 +2506,7 @@ namespace EposWebComms
         /// Content-Type into m_szResponseContent. For "text/html; charset=ISO-8859-1" it stores
         /// "ISO-8859-1". The key match is exact and case-sensitive.
         /// </summary>
-        private void HandleResponseHeaders(HttpWebResponse resp, ref cWebRequestResult objRet)
+        private void HandleResponseHeaders(HttpResponseMessage resp, ref cWebRequestResult objRet)
         {
             objRet.m_szResponseContent = String.Empty;
 
@@ -2494,16 +2514,18 @@ namespace EposWebComms
             {
                 if (resp.Headers != null)
                 {
-                    foreach (var objItem in resp.Headers.Keys)
+                    // Content-Type and the other body headers are held on the content, apart
+                    // from the response's own headers.
+                    foreach (var objItem in resp.Headers.Concat(resp.Content.Headers))
                     {
-                        String Key = objItem.ToString();
+                        String Key = objItem.Key;
 
                         if (objRet.m_objResponseHeaders == null)
                         {
                             objRet.m_objResponseHeaders = new cHeaderInfo();
                         }
 
-                        String szVar = resp.Headers[Key];
+                        String szVar = String.Join(", ", objItem.Value);
 
                         objRet.m_objResponseHeaders.AddHeader(Key, szVar);
 
@@ -2526,9 +2548,6 @@ namespace EposWebComms
                                         }
                                     }
                                 }
-                                // Stops after Content-Type, so headers listed after it are not
-                                // copied.
-                                break;
                             }
                         }
                     }
@@ -2595,15 +2614,17 @@ namespace EposWebComms
                 HandleResponseStream(ref objResp, ref objRet);
             }
 
+            SetErrorVars(ref objRet);
+
             CloseWebRequest();
 
             // This runs after CloseWebRequest, so the recursive call builds its own client in the
-            // now-empty fields.
+            // now-empty fields. A relative Location is taken against sURL.
             if (objRet.m_iStatusCode == HttpStatusCode.Found)
             {
                 if (objRet.RedirectUrl.Length > 0)
                 {
-                    objRet = DoGETRequest(objRet.RedirectUrl, objHeaderInfo, szContent, szAccept);
+                    objRet = DoGETRequest(new Uri(new Uri(sURL), objRet.RedirectUrl).ToString(), objHeaderInfo, szContent, szAccept);
                 }
             }
 
@@ -2665,6 +2686,8 @@ namespace EposWebComms
 
                 HandleResponseStream(ref objResp, ref objRet);
             }
+
+            SetErrorVars(ref objRet);
 
             CloseWebRequest();
 
@@ -2828,6 +2851,8 @@ namespace EposWebComms
                 Console.WriteLine(objRet.m_objXML.InnerXml);
             }
 
+            SetErrorVars(ref objRet);
+
             CloseWebRequest();
 
 
@@ -2925,20 +2950,24 @@ namespace EposWebComms
                 if (objRet.m_szError.Length > 0)
                 {
                     // Trims an HTML error to the text of its <BODY>; only the upper-case tag is
-                    // matched. 1-based position iPos+7 is the first character after the
-                    // 6-character "<BODY>". The kept text ends one character before "</BODY>".
+                    // matched. The position is taken again once the line breaks are gone, and
+                    // 1-based position iPos+7 is the first character after the 6-character
+                    // "<BODY>". The kept text runs up to "</BODY>".
                     int iPos = objRet.m_szError.IndexOf("<BODY>");
                     if (iPos > -1)
                     {
                         objRet.m_szError = objRet.m_szError.Replace("\n", "");
                         objRet.m_szError = objRet.m_szError.Replace("\r", "");
+                        iPos = objRet.m_szError.IndexOf("<BODY>");
 
                         String szLeft = Strings.Mid(objRet.m_szError, iPos + 7);
                         iPos = szLeft.IndexOf("</BODY>");
-                        objRet.m_szError = Strings.Mid(szLeft, 1, iPos - 1);
+                        objRet.m_szError = Strings.Mid(szLeft, 1, iPos);
                     }
                 }
             }
+
+            SetErrorVars(ref objRet);
 
             CloseWebRequest();
 

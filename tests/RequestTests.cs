@@ -1,5 +1,6 @@
 using System;
 using System.Net;
+using System.Net.Security;
 using Xunit;
 using static EposWebComms.Tests.LocalServer;
 using Result = EposWebComms.cWebRequest.cWebRequestResult;
@@ -116,6 +117,85 @@ namespace EposWebComms.Tests
                 Assert.Single(server.Requests);
                 Assert.Equal("DELETE", server.Requests[0].Method);
                 Assert.Equal("/items/7", server.Requests[0].Path);
+            }
+        }
+        [Fact]
+        public void GetFollowsAbsoluteAndRelativeRedirectByHand()
+        {
+            using (var server = new LocalServer(ctx =>
+            {
+                if (ctx.Request.Url.AbsolutePath == "/start")
+                {
+                    string szQuery = ctx.Request.Url.Query;
+                    ctx.Response.RedirectLocation = szQuery == "?abs" ? "http://127.0.0.1:" + ctx.Request.Url.Port + "/echo?from=abs" : "/echo?from=redir";
+                    Reply(ctx, 302, "text/plain", "moved");
+                }
+                else
+                {
+                    Reply(ctx, 200, "text/plain", ctx.Request.Url.PathAndQuery);
+                }
+            }))
+            {
+                var objReq = new cWebRequest("", "") { DisableRedirect = true };
+
+                Result objAbs = objReq.DoGETRequest(server.Url + "start?abs", null, "", "");
+                Result objRel = objReq.DoGETRequest(server.Url + "start?rel", null, "", "");
+
+                Assert.Equal(HttpStatusCode.OK, objAbs.m_iStatusCode);
+                Assert.Equal("/echo?from=abs", objAbs.m_szData);
+                Assert.Equal(HttpStatusCode.OK, objRel.m_iStatusCode);
+                Assert.Equal("/echo?from=redir", objRel.m_szData);
+            }
+        }
+
+        [Fact]
+        public void ResponseHeadersAreCopiedWithTheCharset()
+        {
+            using (var server = new LocalServer(ctx =>
+            {
+                ctx.Response.AddHeader("X-After", "last");
+                Reply(ctx, 200, "text/html; charset=ISO-8859-1", "<p>hi</p>");
+            }))
+            {
+                Result objRet = new cWebRequest("", "").DoGETRequest(server.Url, null, "", "");
+
+                Assert.Equal("ISO-8859-1", objRet.m_szResponseContent);
+                Assert.Equal("text/html; charset=ISO-8859-1", objRet.m_objResponseHeaders.GetHeader("Content-Type").HeaderValue);
+                Assert.Equal("last", objRet.m_objResponseHeaders.GetHeader("X-After").HeaderValue);
+                Assert.Equal("9", objRet.m_objResponseHeaders.GetHeader("Content-Length").HeaderValue);
+            }
+        }
+
+        [Fact]
+        public void UnsupportedMediaTypeSetsItsFlag()
+        {
+            using (var server = new LocalServer(ctx => Reply(ctx, 415, null, new byte[0])))
+            {
+                Result objRet = new cWebRequest("", "").DoPostRequest(server.Url, null, "<a/>", "text/xml", "");
+
+                Assert.Equal(Result.eNumErrorCodes.eError, objRet.m_eErrorCode);
+                Assert.Equal("Unsupported Media Type", objRet.m_szError);
+                Assert.True(objRet.m_bUnsupportedContentType);
+                Assert.False(objRet.TLSorSSLError);
+            }
+        }
+
+        [Fact]
+        public void CertificateHandlingAcceptsAnUntrustedChainButNotAWrongName()
+        {
+            var objOld = ServicePointManager.ServerCertificateValidationCallback;
+            try
+            {
+                cHttpsCerts.HandleCert();
+                var objCheck = ServicePointManager.ServerCertificateValidationCallback;
+
+                Assert.True(objCheck(null, null, null, SslPolicyErrors.RemoteCertificateChainErrors));
+                Assert.False(objCheck(null, null, null, SslPolicyErrors.RemoteCertificateNameMismatch));
+                Assert.False(objCheck(null, null, null, SslPolicyErrors.RemoteCertificateNameMismatch | SslPolicyErrors.RemoteCertificateChainErrors));
+            }
+            finally
+            {
+                ServicePointManager.ServerCertificateValidationCallback = objOld;
             }
         }
     }
