@@ -1,6 +1,10 @@
 using System;
+using System.Drawing;
+using System.Drawing.Imaging;
+using System.IO;
 using System.Net;
 using System.Net.Security;
+using System.Windows.Forms;
 using Xunit;
 using static EposWebComms.Tests.LocalServer;
 using Result = EposWebComms.cWebRequest.cWebRequestResult;
@@ -197,6 +201,72 @@ namespace EposWebComms.Tests
             {
                 ServicePointManager.ServerCertificateValidationCallback = objOld;
             }
+        }
+
+        [Fact]
+        public void ImageIsDecodedOrReportsNoDataAndHttpErrors()
+        {
+            var objStream = new MemoryStream();
+            using (var objBitmap = new Bitmap(3, 2))
+            {
+                objBitmap.Save(objStream, ImageFormat.Png);
+            }
+            using (var server = new LocalServer(ctx =>
+            {
+                switch (ctx.Request.Url.AbsolutePath)
+                {
+                    case "/logo.png":
+                        Reply(ctx, 200, "image/png", objStream.ToArray());
+                        break;
+                    case "/empty.png":
+                        Reply(ctx, 200, "image/png", new byte[0]);
+                        break;
+                    default:
+                        Reply(ctx, 404, "text/plain", "no image");
+                        break;
+                }
+            }))
+            {
+                var objReq = new cWebRequest("", "");
+
+                cWebRequest.cGetImageResult objImage = objReq.GetImage(server.Url + "logo.png");
+                cWebRequest.cGetImageResult objEmpty = objReq.GetImage(server.Url + "empty.png");
+                cWebRequest.cGetImageResult objMissing = objReq.GetImage(server.Url + "gone.png");
+
+                Assert.False(objImage.m_bError);
+                Assert.Equal(new Size(3, 2), objImage.m_objImage.Size);
+                Assert.True(objEmpty.m_bError);
+                Assert.Equal("No Data", objEmpty.m_szError);
+                Assert.True(objMissing.m_bError);
+                Assert.Equal("no image", objMissing.m_szError);
+            }
+        }
+
+        [Fact]
+        public void ProgressBarEndsAtOneHundred()
+        {
+            using (var server = new LocalServer(ctx => Reply(ctx, 200, "text/plain", new string('x', 20000))))
+            {
+                var objBar = new ProgressBar();
+                var objReq = new cWebRequest("", "") { ProgressBar = objBar };
+
+                Result objRet = objReq.DoGETRequest(server.Url, null, "", "");
+
+                Assert.Equal(20000, objRet.m_szData.Length);
+                Assert.Equal(100, objBar.Value);
+            }
+        }
+
+        [Fact]
+        public void ByteHelpersDecodeAsciiAndUtf8()
+        {
+            var objReq = new cWebRequest("", "");
+            byte[] arrBytes = { 0x63, 0x61, 0x66, 0xC3, 0xA9 };
+
+            Assert.Equal("caf??", objReq.ConvertByteArrayToString(arrBytes));
+            Assert.Equal("caf\u00e9", objReq.ConvertByteArrayToString_UTF8(arrBytes));
+            Assert.Equal("", objReq.ConvertByteArrayToString(null));
+            Assert.Equal("", objReq.ConvertByteArrayToString_UTF8(null));
         }
     }
 }

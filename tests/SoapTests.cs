@@ -48,5 +48,25 @@ namespace EposWebComms.Tests
                 Assert.Equal("No Data", objEmpty.m_szError);
             }
         }
+
+        [Fact]
+        public void SoapActionPostsTheFormAndReadsValuesOrRejectsNonXml()
+        {
+            using (var server = new LocalServer(ctx => Reply(ctx, 200, "text/xml", ctx.Request.Url.AbsolutePath == "/xml" ? "<r><Token>old</Token><Token>abc</Token></r>" : "not xml")))
+            {
+                var objReq = new cWebRequest("", "");
+
+                cWebRequest.cWebRequestResult objRet = objReq.SendSOAPAction(server.Url + "xml", "user=a&pin=1");
+                cWebRequest.cWebRequestResult objBad = objReq.SendSOAPAction(server.Url + "text", "user=a");
+
+                Assert.Equal(cWebRequest.cWebRequestResult.eNumErrorCodes.eNoError, objRet.m_eErrorCode);
+                Assert.Equal("abc", objReq.GetXMLValue(objRet.m_objXML, "Token"));
+                Assert.Equal("", objReq.GetXMLValue(objRet.m_objXML, "Missing"));
+                Assert.Equal("user=a&pin=1", server.Requests[0].Body);
+                Assert.Equal("application/x-www-form-urlencoded", server.Requests[0].Headers["Content-Type"]);
+                Assert.Equal(cWebRequest.cWebRequestResult.eNumErrorCodes.eError, objBad.m_eErrorCode);
+                Assert.StartsWith("(#5) XML Load Error - ", objBad.m_szError);
+            }
+        }
     }
 }
