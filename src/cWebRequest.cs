@@ -205,7 +205,9 @@ namespace EposWebComms
                                                 objResult.m_dDurationSeconds = Conversions.ToDouble(GetNodeVal(objChildNode3, "duration"));
                                                 objResult.m_szHTMLInstructions = GetNodeVal(objChildNode3, "html_instructions");
                                                 objResult.m_dMeters = Conversions.ToDouble(GetNodeVal(objChildNode3, "distance"));
-                                                objResult.m_szManeuver = GetNodeVal(objChildNode3, "maneuver");
+                                                // GetNodeVal falls back to the step's own first child, so a step
+                                                // without a maneuver (such as the first) reads as empty.
+                                                objResult.m_szManeuver = objChildNode3["maneuver"] != null ? GetNodeVal(objChildNode3, "maneuver") : String.Empty;
 
                                                 objRes.AddDirection(objResult);
                                                 break;

@@ -11,7 +11,7 @@ namespace EposWebComms.Tests
     public class DirectionsTests
     {
         private const string REPLY = "<?xml version=\"1.0\" encoding=\"UTF-8\"?><DirectionsResponse><status>OK</status><route><leg>"
-            + "<step><travel_mode>DRIVING</travel_mode><duration><value>150</value></duration><html_instructions>Head &lt;b&gt;north&lt;/b&gt; on A1</html_instructions><distance><value>1609</value></distance><maneuver>straight</maneuver></step>"
+            + "<step><travel_mode>DRIVING</travel_mode><duration><value>150</value></duration><html_instructions>Head &lt;b&gt;north&lt;/b&gt; on A1</html_instructions><distance><value>1609</value></distance></step>"
             + "<step><travel_mode>DRIVING</travel_mode><duration><value>300</value></duration><html_instructions>Turn &lt;b&gt;left&lt;/b&gt;&lt;div style=\"font-size:0.9em\"&gt;Destination on the right&lt;/div&gt;</html_instructions><distance><value>5000</value></distance><maneuver>turn-left</maneuver></step>"
             + "<duration><value>450</value></duration><distance><value>6609</value></distance></leg></route></DirectionsResponse>";
 
@@ -52,6 +52,7 @@ namespace EposWebComms.Tests
                 Assert.Equal(new[] { "Turn left", "Destination on the right" }, objRes.m_arrDirections[1].m_szInstructions);
                 Assert.Equal(1.0, objRes.m_arrDirections[0].Miles);
                 Assert.Equal(2.5, objRes.m_arrDirections[0].Mins);
+                Assert.Equal("", objRes.m_arrDirections[0].m_szManeuver);
                 Assert.Equal("turn-left", objRes.m_arrDirections[1].m_szManeuver);
                 Assert.Equal(4.1, objRes.TotalMiles);
                 Assert.Equal(7.5, objRes.TotalMins);
