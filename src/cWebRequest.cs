@@ -45,6 +45,9 @@ namespace EposWebComms
         private string m_szCompanyCode = null;
         private int m_iTerminal = 0;
         private Boolean m_bDisableRedirect = false;
+        // 302s DoGETRequest is following now. At 50, as HttpClientHandler's own limit, the last
+        // 302 is returned, so a redirect loop ends.
+        private int m_iRedirectsFollowed = 0;
 
         private string m_szAppPath = String.Empty;
         private string m_szVersionString = String.Empty;
@@ -2559,8 +2562,8 @@ namespace EposWebComms
 
         /// <summary>
         /// Plain GET. szContent is only recorded for replay and sends no body. A 302 whose Location
-        /// is saved is followed by calling this method again with the same headers, and that call's
-        /// result replaces this one.
+        /// is saved is followed by calling this method again with the same headers, up to 50 in a
+        /// row, and that call's result replaces this one.
         /// </summary>
         public cWebRequestResult DoGETRequest(String sURL, cHeaderInfo objHeaderInfo, String szContent, String szAccept)
         {
@@ -2624,9 +2627,17 @@ namespace EposWebComms
             // now-empty fields. A relative Location is taken against sURL.
             if (objRet.m_iStatusCode == HttpStatusCode.Found)
             {
-                if (objRet.RedirectUrl.Length > 0)
+                if (objRet.RedirectUrl.Length > 0 && m_iRedirectsFollowed < 50)
                 {
-                    objRet = DoGETRequest(new Uri(new Uri(sURL), objRet.RedirectUrl).ToString(), objHeaderInfo, szContent, szAccept);
+                    m_iRedirectsFollowed++;
+                    try
+                    {
+                        objRet = DoGETRequest(new Uri(new Uri(sURL), objRet.RedirectUrl).ToString(), objHeaderInfo, szContent, szAccept);
+                    }
+                    finally
+                    {
+                        m_iRedirectsFollowed--;
+                    }
                 }
             }
 

@@ -128,7 +128,12 @@ namespace EposWebComms.Tests
         {
             using (var server = new LocalServer(ctx =>
             {
-                if (ctx.Request.Url.AbsolutePath == "/start")
+                if (ctx.Request.Url.AbsolutePath == "/loop")
+                {
+                    ctx.Response.RedirectLocation = "/loop";
+                    Reply(ctx, 302, "text/plain", "again");
+                }
+                else if (ctx.Request.Url.AbsolutePath == "/start")
                 {
                     string szQuery = ctx.Request.Url.Query;
                     ctx.Response.RedirectLocation = szQuery == "?abs" ? "http://127.0.0.1:" + ctx.Request.Url.Port + "/echo?from=abs" : "/echo?from=redir";
@@ -149,6 +154,9 @@ namespace EposWebComms.Tests
                 Assert.Equal("/echo?from=abs", objAbs.m_szData);
                 Assert.Equal(HttpStatusCode.OK, objRel.m_iStatusCode);
                 Assert.Equal("/echo?from=redir", objRel.m_szData);
+                Result objLoop = objReq.DoGETRequest(server.Url + "loop", null, "", "");
+                Assert.Equal(HttpStatusCode.Found, objLoop.m_iStatusCode);
+                Assert.Equal("again", objLoop.m_szError);
             }
         }
 
