@@ -2493,6 +2493,13 @@ namespace EposWebComms
                     objRet.m_bTimeOut = true;
                 }
 
+                // HttpClient ends a call that runs past its Timeout as a cancelled task, one that
+                // AbortRequests has not cancelled through the call's token.
+                if (objRet.m_szError.IndexOf("A task was canceled") > -1 && m_objCancelToken != null && !m_objCancelToken.IsCancellationRequested)
+                {
+                    objRet.m_bTimeOut = true;
+                }
+
                 if (objRet.m_szError.IndexOf("Could not establish trust relationship for the SSL/TLS secure channel") > -1)
                 {
                     objRet.m_bSSLError = true;
@@ -2791,6 +2798,10 @@ namespace EposWebComms
                 try
                 {
                     m_objWebRequest.CancelPendingRequests();
+                    // The call's own token is cancelled too, so SetErrorVars does not take this
+                    // for a time-out.
+                    if (m_objCancelToken != null)
+                        m_objCancelToken.Cancel();
                 }
                 catch (Exception)
                 {

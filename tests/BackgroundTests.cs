@@ -75,6 +75,7 @@ namespace EposWebComms.Tests
 
                 Assert.Equal(Result.eNumErrorCodes.eError, objTimedOut.m_eErrorCode);
                 Assert.InRange(objWatch.Elapsed.TotalSeconds, 0.9, 3);
+                Assert.True(objTimedOut.m_bTimeOut);
 
                 objSlowArrived.Reset();
                 var objReq = new cWebRequest("", "");
@@ -89,6 +90,7 @@ namespace EposWebComms.Tests
                 Assert.True(objCall.Join(3000));
                 Assert.InRange(objWatch.Elapsed.TotalSeconds, 0, 3);
                 Assert.Equal(Result.eNumErrorCodes.eError, objAborted.m_eErrorCode);
+                Assert.False(objAborted.m_bTimeOut);
             }
         }
     }
