@@ -2356,10 +2356,16 @@ namespace EposWebComms
                 {
                     if (resp.Content.Headers.ContentType.CharSet != null)
                     {
-                        // Any charset containing "utf-8" selects UTF-8 decoding. Everything else,
-                        // including a missing charset, is decoded as ASCII.
+                        // Any charset containing "utf-8" selects UTF-8 decoding. Any other charset
+                        // is decoded as ASCII.
                         if (resp.Content.Headers.ContentType.CharSet.ToLower().IndexOf("utf-8") > -1)
                             bUTF8 = true;
+                    }
+                    else
+                    {
+                        // A missing charset, as JSON sends, is read as UTF-8, which ASCII text
+                        // also is.
+                        bUTF8 = true;
                     }
 
                     Stream respStream = resp.Content.ReadAsStreamAsync().Result;

@@ -18,7 +18,7 @@ namespace EposWebComms.Tests
         [Fact]
         public void GetSendsCallerAndIdentityHeadersAndDecodesUtf8()
         {
-            using (var server = new LocalServer(ctx => Reply(ctx, 200, "text/plain; charset=utf-8", "caf\u00e9")))
+            using (var server = new LocalServer(ctx => Reply(ctx, 200, ctx.Request.Url.AbsolutePath == "/json" ? "application/json" : "text/plain; charset=utf-8", "caf\u00e9")))
             {
                 var objReq = new cWebRequest("", "5.2") { CompanyCode = "ABC", Location = "Shop1", Terminal = 3 };
                 var objHeaders = new cWebRequest.cHeaderInfo();
@@ -37,6 +37,7 @@ namespace EposWebComms.Tests
                 Assert.Equal("no-cache", objSeen.Headers["Pragma"]);
                 Assert.Equal("PosLink 5.2", objSeen.Headers["User-Agent"]);
                 Assert.Equal("ABC:Shop1:3", objSeen.Headers["X-Pos-Details"]);
+                Assert.Equal("caf\u00e9", objReq.DoGETRequest(server.Url + "json", null, "", "").m_szData);
             }
         }
 
@@ -44,7 +45,7 @@ namespace EposWebComms.Tests
         public void GetGivesErrorBodyAsAsciiAndFailsOnUnreachableServer()
         {
             string szUrl;
-            using (var server = new LocalServer(ctx => Reply(ctx, 404, "text/html", "caf\u00e9 gone")))
+            using (var server = new LocalServer(ctx => Reply(ctx, 404, "text/html; charset=iso-8859-1", "caf\u00e9 gone")))
             {
                 szUrl = server.Url;
                 Result objRet = new cWebRequest("", "").DoGETRequest(szUrl + "missing", null, "", "");
