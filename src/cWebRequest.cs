@@ -2781,7 +2781,10 @@ namespace EposWebComms
                         objRes.m_objImage = null;
                     }
 
-                    CloseMemoryStream(ref ms);
+                    // A Bitmap reads from its stream for as long as it lives, so ms is only
+                    // closed when no image was made from it.
+                    if (objRes.m_objImage == null)
+                        CloseMemoryStream(ref ms);
                 }
                 else
                 {
