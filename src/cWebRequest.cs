@@ -2116,8 +2116,10 @@ namespace EposWebComms
                                 fs.Write(buffer, 0, iBytesRead);
                                 iBytesWritten = iBytesWritten + iBytesRead;
                             }
-                            catch (Exception)
+                            catch (Exception Ex)
                             {
+                                objRet.m_eErrorCode = cWebRequestResult.eNumErrorCodes.eError;
+                                objRet.m_szError = Ex.Message;
                                 break;
                             }
                         }
@@ -2198,8 +2200,9 @@ namespace EposWebComms
             // loop, so only transport failures are retried.
             for (iTrys = 1; iTrys <= 5; iTrys++)
             {
-                // Each attempt builds a new client over the previous one's fields, and only the
+                // Each attempt disposes the previous one's client before building its own, and the
                 // last is disposed by CloseWebRequest at the end.
+                CloseWebRequest();
                 InitWebRequest(szURL + szFileOnServer, string.Empty, string.Empty, null, null, "GET", ref objRet);
 
                 if (m_objWebRequest != null)
@@ -2870,7 +2873,9 @@ namespace EposWebComms
                 objRet.m_objXML = new XmlDocument();
                 try
                 {
-                    objRet.m_objXML.LoadXml(objRet.m_szData);
+                    // An HTTP error status keeps the error text HandleResponseStream set.
+                    if (objRet.m_eErrorCode == cWebRequestResult.eNumErrorCodes.eNoError)
+                        objRet.m_objXML.LoadXml(objRet.m_szData);
                 }
                 catch (Exception Ex)
                 {
