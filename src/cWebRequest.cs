@@ -453,9 +453,9 @@ namespace EposWebComms
         /// text node it returns that text, and for an element with no children it returns its
         /// OuterXml. It returns an empty string when nothing is found.
         /// </summary>
-        private static String GetNodeVal(XmlNode objInspectNode, String szfield)
+        private static String GetNodeVal(XmlNode objInspectNode, String szField)
         {
-            XmlElement objNode = objInspectNode[szfield];
+            XmlElement objNode = objInspectNode[szField];
             if (objNode != null)
             {
                 if (objNode.HasChildNodes)
@@ -1353,24 +1353,24 @@ namespace EposWebComms
             StreamReader objF = OpenFileStreamReader(szFileName, Encoding.UTF8);
             if (objF != null)
             {
-                String Text = "";
+                String szLine = "";
                 cWebRequestResult objRet = new cWebRequestResult();
                 int iTrys = 0;
 
                 objRet.m_szDataToPostUsed = "";
                 objRet.m_szMethodUsed = "";
 
-                while (Text != null)
+                while (szLine != null)
                 {
-                    Text = objF.ReadLine();
-                    if (Text != null)
+                    szLine = objF.ReadLine();
+                    if (szLine != null)
                     {
-                        if (Text.Length > 0)
+                        if (szLine.Length > 0)
                         {
                             // Splits on char 3, the same separator SaveFailedRequest writes. A
                             // line that is too short for its keyword throws IndexOutOfRange, which
                             // the empty catch turns into a skipped line.
-                            String[] arrWords = Text.Split((char)3);
+                            String[] arrWords = szLine.Split((char)3);
                             try
                             {
                                 switch (arrWords[0] ?? "")
@@ -1558,7 +1558,7 @@ namespace EposWebComms
         {
             if (!String.IsNullOrEmpty(szContentType))
             {
-                String szChartSet = "";
+                String szCharSet = "";
 
                 // Only the exact "UTF-8" and "utf-8" spellings are removed by Replace, although
                 // the test ignores case.
@@ -1566,22 +1566,22 @@ namespace EposWebComms
                 {
                     szContentType = szContentType.Replace("; charset=UTF-8", "");
                     szContentType = szContentType.Replace("; charset=utf-8", "");
-                    szChartSet = "utf-8";
+                    szCharSet = "utf-8";
                 }
                 if (szContentType.ToLower().Contains(";charset=utf-8"))
                 {
                     szContentType = szContentType.Replace(";charset=UTF-8", "");
                     szContentType = szContentType.Replace(";charset=utf-8", "");
-                    szChartSet = "utf-8";
+                    szCharSet = "utf-8";
                 }
                 try
                 {
                     byteContent.Headers.ContentType = new System.Net.Http.Headers.MediaTypeHeaderValue(szContentType);
-                    if (szChartSet.Length > 0)
+                    if (szCharSet.Length > 0)
                     {
                         try
                         {
-                            byteContent.Headers.ContentType.CharSet = szChartSet;
+                            byteContent.Headers.ContentType.CharSet = szCharSet;
                         }
                         catch (Exception)
                         {
@@ -1708,9 +1708,9 @@ namespace EposWebComms
                         // 1-based position iPos+len+1 is the first character after "<body>".
                         // Taking iPos characters from position 1 then keeps the text up to
                         // "</body>".
-                        String microdata = Strings.Mid(szXMLError, iPos + szStart.Length + 1);
-                        iPos = microdata.ToLower().IndexOf(szEnd);
-                        szXMLError = Strings.Mid(microdata, 1, iPos);
+                        String szBody = Strings.Mid(szXMLError, iPos + szStart.Length + 1);
+                        iPos = szBody.ToLower().IndexOf(szEnd);
+                        szXMLError = Strings.Mid(szBody, 1, iPos);
                     }
 
 
@@ -1763,8 +1763,8 @@ namespace EposWebComms
         {
             if (arrBytes != null)
             {
-                UTF8Encoding encoding_encoding = new UTF8Encoding();
-                return encoding_encoding.GetString((byte[]) arrBytes, 0, arrBytes.Length);
+                UTF8Encoding utf8_encoding = new UTF8Encoding();
+                return utf8_encoding.GetString((byte[]) arrBytes, 0, arrBytes.Length);
             }
             else
             {
@@ -2065,11 +2065,11 @@ namespace EposWebComms
 
 
         /// <summary>
-        /// Copies the response stream to szFileName in 4 KB chunks. When iNeedBytes is positive it
+        /// Copies the response stream to szFileName in 4 KB chunks. When lNeedBytes is positive it
         /// stops once that many bytes are written and flags an error if the total differs. A null
         /// or zero length is not checked. Error text then goes through DecodeXMLError.
         /// </summary>
-        private void StreamToFile(Stream respStream, long? iNeedBytes, String szFileName, ref cWebRequestResult objRet)
+        private void StreamToFile(Stream respStream, long? lNeedBytes, String szFileName, ref cWebRequestResult objRet)
         {
             if (respStream != null)
             {
@@ -2124,18 +2124,18 @@ namespace EposWebComms
                             }
                         }
 
-                        if ((iNeedBytes ?? 0) > 0)
+                        if ((lNeedBytes ?? 0) > 0)
                         {
-                            if (iBytesWritten >= (iNeedBytes ?? 0))
+                            if (iBytesWritten >= (lNeedBytes ?? 0))
                                 break;
                         }
                     }
                     fs.Close();
                 }
 
-                if ((iNeedBytes ?? 0) > 0)
+                if ((lNeedBytes ?? 0) > 0)
                 {
-                    if (iBytesWritten != (iNeedBytes ?? 0))
+                    if (iBytesWritten != (lNeedBytes ?? 0))
                     {
                         objRet.m_eErrorCode = cWebRequestResult.eNumErrorCodes.eError;
                         if (objRet.m_szError.Length == 0)
@@ -2189,7 +2189,7 @@ namespace EposWebComms
             Stream respStream = null;
             int iTrys = 0;
 
-            long? iBase = 0;
+            long? lContentLength = 0;
 
             if (!szURL.EndsWith("/"))
                 szURL += "/";
@@ -2252,11 +2252,11 @@ namespace EposWebComms
                         {
                             // ContentLength is null when the server does not send it, and
                             // StreamToFile then skips the length check.
-                            iBase = resp.Content.Headers.ContentLength;
+                            lContentLength = resp.Content.Headers.ContentLength;
                         }
                         catch (Exception)
                         {
-                            iBase = 0;
+                            lContentLength = 0;
                         }
 
                         break;
@@ -2270,7 +2270,7 @@ namespace EposWebComms
 
             if (respStream != null)
             {
-                StreamToFile(respStream, iBase, szLocalPath + szToLocalFile, ref objRet);
+                StreamToFile(respStream, lContentLength, szLocalPath + szToLocalFile, ref objRet);
                 CloseDataStream(ref respStream);
                 CloseChannels(ref resp);
             }
@@ -2539,7 +2539,7 @@ namespace EposWebComms
                     // from the response's own headers.
                     foreach (var objItem in resp.Headers.Concat(resp.Content.Headers))
                     {
-                        String Key = objItem.Key;
+                        String szKey = objItem.Key;
 
                         if (objRet.m_objResponseHeaders == null)
                         {
@@ -2548,9 +2548,9 @@ namespace EposWebComms
 
                         String szVar = String.Join(", ", objItem.Value);
 
-                        objRet.m_objResponseHeaders.AddHeader(Key, szVar);
+                        objRet.m_objResponseHeaders.AddHeader(szKey, szVar);
 
-                        if (Key == "Content-Type")
+                        if (szKey == "Content-Type")
                         {
                             String[] arrText = szVar.Split(';');
                             if (arrText != null)
@@ -2728,9 +2728,9 @@ namespace EposWebComms
         /// <summary>
         /// Elapsed wall-clock seconds rounded to 2 places, for example 1.23456 s becomes 1.23.
         /// </summary>
-        private double GetDuration(DateTime dttStartTime)
+        private double GetDuration(DateTime dtStartTime)
         {
-            return System.Math.Round((DateTime.Now - dttStartTime).TotalSeconds, 2);
+            return System.Math.Round((DateTime.Now - dtStartTime).TotalSeconds, 2);
         }
 
 
@@ -2903,18 +2903,18 @@ namespace EposWebComms
         /// </summary>
         public String GetXMLValue(XmlDocument objDoc, String szNode)
         {
-            String szLocation = String.Empty;
+            String szValue = String.Empty;
 
             XmlNodeList objNodes = objDoc.GetElementsByTagName(szNode);
             if (objNodes != null)
             {
                 for (int i = 0, loopTo = objNodes.Count - 1; i <= loopTo; i++)
                 {
-                    szLocation = ((XmlElement)objNodes.Item(i)).InnerText;
+                    szValue = ((XmlElement)objNodes.Item(i)).InnerText;
                 }
             }
 
-            return szLocation;
+            return szValue;
         }
 
         /// <summary>
