@@ -180,7 +180,7 @@ namespace EposWebComms
                     {
                         foreach (XmlNode objChildNode in objParentNode.ChildNodes)
                         {
-                            switch ((objChildNode.Name.ToLower() ?? ""))
+                            switch (objChildNode.Name.ToLower())
                             {
                                 case "status":
                                     {
@@ -199,7 +199,7 @@ namespace EposWebComms
                             {
                                 foreach (XmlNode objChildNode3 in objChildNode2.ChildNodes)
                                 {
-                                    switch ((objChildNode3.Name.ToLower() ?? ""))
+                                    switch (objChildNode3.Name.ToLower())
                                     {
                                         case "step":
                                             {
@@ -1373,7 +1373,7 @@ namespace EposWebComms
                             String[] arrWords = szLine.Split((char)3);
                             try
                             {
-                                switch (arrWords[0] ?? "")
+                                switch (arrWords[0])
                                 {
                                     case "TRYS":
                                         {
@@ -1435,7 +1435,7 @@ namespace EposWebComms
                 CloseStreamReader(ref objF);
 
 
-                if ((objRet.m_szMethodUsed ?? "") == "POST")
+                if (objRet.m_szMethodUsed == "POST")
                 {
                     objRes = DoPostRequest(objRet.m_szURLUsed, objRet.m_objHeaders, objRet.m_szDataToPostUsed, objRet.m_szContentTypeUsed, objRet.m_szAccecptUsed);
                 }
@@ -1716,14 +1716,12 @@ namespace EposWebComms
 
                     if (iPos == -1)
                     {
-                        String szXMLError1 = szXMLError;
-
                         szStart = "<p xmlns=\"\">";
 
-                        iPos = szXMLError1.ToLower().IndexOf(szStart);
+                        iPos = szXMLError.ToLower().IndexOf(szStart);
                         if (iPos > -1)
                         {
-                            String szLeft = Strings.Mid(szXMLError1, iPos);
+                            String szLeft = Strings.Mid(szXMLError, iPos);
 
                             szEnd = "</p>";
                             iPos = szLeft.ToLower().IndexOf(szEnd);
@@ -2124,18 +2122,18 @@ namespace EposWebComms
                             }
                         }
 
-                        if ((lNeedBytes ?? 0) > 0)
+                        if (lNeedBytes > 0)
                         {
-                            if (iBytesWritten >= (lNeedBytes ?? 0))
+                            if (iBytesWritten >= lNeedBytes)
                                 break;
                         }
                     }
                     fs.Close();
                 }
 
-                if ((lNeedBytes ?? 0) > 0)
+                if (lNeedBytes > 0)
                 {
-                    if (iBytesWritten != (lNeedBytes ?? 0))
+                    if (iBytesWritten != lNeedBytes)
                     {
                         objRet.m_eErrorCode = cWebRequestResult.eNumErrorCodes.eError;
                         if (objRet.m_szError.Length == 0)
@@ -2459,7 +2457,7 @@ namespace EposWebComms
                     objRet.m_bConnectError = true;
                 }
 
-                if ((objRet.m_szError.ToLower().IndexOf("the remote name could not be resolved") > -1))
+                if (objRet.m_szError.ToLower().IndexOf("the remote name could not be resolved") > -1)
                 {
                     objRet.m_bConnectError = true;
                 }
@@ -2562,7 +2560,7 @@ namespace EposWebComms
                                     {
                                         if (arrVars.Length == 2)
                                         {
-                                            if ((arrVars[0] ?? "") == "charset")
+                                            if (arrVars[0] == "charset")
                                             {
                                                 objRet.m_szResponseContent = arrVars[1];
                                             }
@@ -2908,9 +2906,9 @@ namespace EposWebComms
             XmlNodeList objNodes = objDoc.GetElementsByTagName(szNode);
             if (objNodes != null)
             {
-                for (int i = 0, loopTo = objNodes.Count - 1; i <= loopTo; i++)
+                for (int i = 0; i < objNodes.Count; i++)
                 {
-                    szValue = ((XmlElement)objNodes.Item(i)).InnerText;
+                    szValue = objNodes.Item(i).InnerText;
                 }
             }
 
@@ -3033,11 +3031,11 @@ namespace EposWebComms
                     if (arrMain != null)
                     {
                         lLocation = arrMain.Length;
-                        Array.Resize(ref arrMain, (int)(lLocation + lBytesToAdd - 1 + 1));
+                        Array.Resize(ref arrMain, (int)(lLocation + lBytesToAdd));
                     }
                     else
                     {
-                        arrMain = new byte[(int)(lBytesToAdd - 1 + 1)];
+                        arrMain = new byte[(int)lBytesToAdd];
                     }
 
                     Array.Copy(arrToAdd, 0, arrMain, lLocation, lBytesToAdd);
@@ -3207,7 +3205,7 @@ namespace EposWebComms
             {
                 get
                 {
-                    return m_objThread != null ? true : false;
+                    return m_objThread != null;
                 }
             }
 
@@ -3362,7 +3360,7 @@ namespace EposWebComms
                     {
                         c = szNew[i];
                         szCode = szCode + c;
-                        if (Conversions.ToString(c) == ">")
+                        if (c == '>')
                         {
                             break;
                         }
@@ -3622,7 +3620,7 @@ namespace EposWebComms
                 {
                     foreach (cHeaderInfoRec objRec in m_arrHeaders)
                     {
-                        if ((objRec.HeaderName.ToLower() ?? "") == (szName.ToLower() ?? ""))
+                        if (objRec.HeaderName.ToLower() == szName.ToLower())
                         {
                             return objRec;
                         }
